@@ -66,13 +66,13 @@ namespace DataStudioNetFx
             topBar.Controls.Add(title);
             topBar.Controls.Add(subTitle);
             topBar.Controls.Add(actions);
-            Controls.Add(topBar);
 
             TableLayoutPanel workspace = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(14, 16, 14, 14), ColumnCount = 3, RowCount = 1 };
             workspace.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 250));
             workspace.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             workspace.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330));
             Controls.Add(workspace);
+            Controls.Add(topBar);
             workspace.Controls.Add(BuildLeftPanel(), 0, 0);
             workspace.Controls.Add(BuildCenterPanel(), 1, 0);
             workspace.Controls.Add(BuildRightPanel(), 2, 0);
@@ -141,8 +141,8 @@ namespace DataStudioNetFx
             emptyPanel.BackColor = Color.White;
             Label emptyLabel = new Label { Text = "导入 CSV 或 XLSX 开始处理数据", AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.FromArgb(82, 96, 116), Font = new Font(Font.FontFamily, 16F, FontStyle.Bold) };
             emptyPanel.Controls.Add(emptyLabel);
-            center.Controls.Add(grid);
             center.Controls.Add(emptyPanel);
+            center.Controls.Add(grid);
             center.Controls.Add(filterPanel);
             center.Controls.Add(statusLabel);
             return center;
