@@ -230,6 +230,7 @@ namespace DataStudioNetFx
                 {
                     sourceTable = DataLoader.Load(dialog.FileName);
                     filters.Clear();
+                    summaryGroupCombo.Items.Clear();
                     ApplyFilters();
                     RefreshFields();
                     exportButton.Enabled = true;
