@@ -10,7 +10,7 @@ namespace DataStudioWin7.Tests
 {
     public class DataLoaderTests
     {
-        private static string TempFile(string extension, string content)
+        internal static string TempFile(string extension, string content)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
             File.WriteAllText(path, content, new UTF8Encoding(true));

@@ -1,9 +1,6 @@
-using System;
 using System.Data;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Windows.Forms;
 using DataStudioNetFx;
 using Xunit;
@@ -29,11 +26,9 @@ namespace DataStudioWin7.Tests
         // A shown form with the table loaded as ImportButton_Click does past its file dialog.
         private static MainForm Import(string csv)
         {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
-            File.WriteAllText(path, csv, new UTF8Encoding(true));
             MainForm form = new MainForm();
             form.Show();
-            typeof(MainForm).GetField("sourceTable", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, DataLoader.Load(path));
+            typeof(MainForm).GetField("sourceTable", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, DataLoader.Load(DataLoaderTests.TempFile(".csv", csv)));
             Call(form, "ApplyFilters");
             Call(form, "RefreshFields");
             return form;
