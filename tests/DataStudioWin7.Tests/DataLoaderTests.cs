@@ -29,6 +29,15 @@ namespace DataStudioWin7.Tests
         }
 
         [Fact]
+        public void LoadsCsvWhoseHeaderRepeatsAName()
+        {
+            DataTable table = DataLoader.Load(TempFile(".csv", "城市,金额,城市\r\n北京,10,x\r\n"));
+
+            Assert.Equal(new[] { "城市", "金额", "城市 (2)" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new object[] { "北京", "10", "x" }, table.Rows[0].ItemArray);
+        }
+
+        [Fact]
         public void LoadsFirstWorksheetOfXlsx()
         {
             DataTable table = DataLoader.Load("sample.xlsx");

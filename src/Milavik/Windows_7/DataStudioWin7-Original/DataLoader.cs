@@ -89,7 +89,12 @@ namespace DataStudioNetFx
         {
             DataTable table = new DataTable();
             if (rows.Count == 0) return table;
-            foreach (string name in rows[0]) table.Columns.Add(name, typeof(string));
+            foreach (string name in rows[0])
+            {
+                string unique = name;
+                for (int n = 2; table.Columns.Cast<DataColumn>().Any(column => column.ColumnName == unique); n++) unique = name + " (" + n + ")";
+                table.Columns.Add(unique, typeof(string));
+            }
             foreach (string[] cells in rows.Skip(1)) table.Rows.Add(cells.Take(table.Columns.Count).ToArray<object>());
             return table;
         }
