@@ -371,7 +371,7 @@ namespace DataStudioNetFx
         private void RefreshFilterTags()
         {
             filterPanel.Controls.Clear();
-            foreach (FilterRule filter in filters.ToList())
+            foreach (FilterRule filter in filters)
             {
                 Button tag = new Button { AutoSize = true, Text = filter.Field + " " + filter.Operator + " " + Shorten(filter.Value), BackColor = Color.FromArgb(232, 247, 244), ForeColor = Color.FromArgb(15, 118, 110), FlatStyle = FlatStyle.Flat, Font = new Font(Font.FontFamily, 9F, FontStyle.Bold), Margin = new Padding(0, 4, 8, 4) };
                 tag.FlatAppearance.BorderColor = Color.FromArgb(191, 231, 222);
